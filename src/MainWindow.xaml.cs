@@ -26,6 +26,7 @@ namespace TracesDataFileConverter
     using Traces.MU;
     using Traces.Shimadzu;
     using Traces.Thermo;
+    using DataObject = Shimadzu.LabSolutions.IO.Data.DataObject;
 
     public partial class MainWindow : Window
     {

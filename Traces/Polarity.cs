@@ -1,0 +1,9 @@
+namespace Traces
+{
+    public enum Polarity
+    {
+        NotDefined,
+        Positive,
+        Negative
+    }
+}

@@ -1,0 +1,8 @@
+namespace TracesDataFileConverter
+{
+    using System.Windows;
+
+    public partial class App : Application
+    {
+    }
+}
