@@ -424,9 +424,8 @@ namespace TracesDataFileConverter
 
                             foreach (var fullPathName in fullPathNames)
                             {
-                                // Output names here are relative to the working directory. Only
-                                // zero-length files are removed, so finished outputs stay.
-                                var trcPathName = Path.GetFileNameWithoutExtension(fullPathName) + ".trc";
+                                // Only zero-length files are removed, so finished outputs stay.
+                                var trcPathName = fullPathName.Substring(0, fullPathName.Length - (Path.GetExtension(fullPathName).Length)) + ".trc";
                                 if (File.Exists(trcPathName))
                                 {
                                     FileInfo info = new FileInfo(trcPathName);
@@ -485,11 +484,10 @@ namespace TracesDataFileConverter
                     }
                     return true;
                 }, cToken));
-
-                // The wait runs inside the loop, so each group is awaited before the next one
-                // starts and the groups do not overlap.
-                var results = await Task.WhenAll(tasks);
             }
+
+            // The groups run side by side; all are awaited once they have started.
+            var results = await Task.WhenAll(tasks);
 
             return true;
         }
@@ -531,9 +529,8 @@ namespace TracesDataFileConverter
             }
             else
             {
-                // Here the name has no folder, so it is resolved against the working directory and
-                // not the source folder.
-                var saveFileName = Path.GetFileNameWithoutExtension(filename) + ".trc";
+                // A stale output beside the source file is removed.
+                var saveFileName = filename.Substring(0, filename.Length - (Path.GetExtension(filename).Length)) + ".trc";
 
                 if (File.Exists(saveFileName))
                     File.Delete(saveFileName);
@@ -1140,15 +1137,14 @@ namespace TracesDataFileConverter
 
         private async Task<DataFile> CreateDataFileFromShimadzuText(string filename, CancellationToken cToken, MrmSchedule mrmSchedule = null)
         {
-            DataFile dataFile = new DataFile();
+            DataFile dataFile = null;
             var shimadzuFileHandler = new ShimadzuTextDataHandler();
 
             try
             {
                 using (FileStream fs = new FileStream(filename, FileMode.Open))
                 {
-                    // An ArgumentException leaves the empty DataFile created above. The caller
-                    // then writes it as a file, because it is not null.
+                    // An ArgumentException leaves dataFile null, so the caller skips the file.
                     dataFile = await shimadzuFileHandler.CreateDataFromTextFileAsync(fs, cToken, true, false);
                 }
             }
@@ -1189,16 +1185,12 @@ namespace TracesDataFileConverter
                     }))
                     {
                         // read the MRM scans
-                        while (await Task.Run(() =>
+                        while (await Task.Run(() => reader.ReadToFollowing("scan")))
                         {
-                            reader.ReadToFollowing("scan");
-                            // The loop continues only while the next scan element is an MRM scan.
-                            // The first non-MRM scan, or the end of the document, stops all
-                            // reading, so MRM scans placed after a scan of another type are never
-                            // read.
-                            return reader.GetAttribute("scanType") == "MRM";
-                        }))
-                        {
+                            // Scans of another type are passed over.
+                            if (reader.GetAttribute("scanType") != "MRM")
+                                continue;
+
                             var polarityString = reader.GetAttribute("polarity");
                             var polarity = Polarity.NotDefined;
                             switch (polarityString)
@@ -1516,15 +1508,14 @@ namespace TracesDataFileConverter
         }
         private async Task<DataFile> CreateDataFileFromGCMS_MU_convert(string filename, CancellationToken cToken)
         {
-            DataFile dataFile = new DataFile();
+            DataFile dataFile = null;
             var muTextDataHandler = new MUTextDataHandler();
 
             try
             {
                 using (FileStream fs = new FileStream(filename, FileMode.Open))
                 {
-                    // As with Shimadzu text, an ArgumentException returns the empty DataFile
-                    // created above and not null.
+                    // As with Shimadzu text, an ArgumentException leaves dataFile null.
                     dataFile = await muTextDataHandler.CreateDataFromTextFileAsync(fs, cToken, true, false);
                 }
             }
