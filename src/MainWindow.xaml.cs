@@ -3,6 +3,7 @@ namespace TracesDataFileConverter
     using System;
     using System.Collections.Generic;
     using System.ComponentModel;
+    using System.Globalization;
     using System.IO;
     using System.IO.Compression;
     using System.Linq;
@@ -475,8 +476,19 @@ namespace TracesDataFileConverter
                     foreach (var filename in _filenames)
                     {
                         if (File.Exists(filename))
-                            await CreateAndSaveTrcFile(filename, progress, cToken, _sciexCycleTimeLowerLimit,
-                                _sciexSmoothingWidth, _sciexSmoothingRepetition, mrmSchedule);
+                        {
+                            // A file that fails is reported and the rest of the group goes on;
+                            // cancellation still ends the batch.
+                            try
+                            {
+                                await CreateAndSaveTrcFile(filename, progress, cToken, _sciexCycleTimeLowerLimit,
+                                    _sciexSmoothingWidth, _sciexSmoothingRepetition, mrmSchedule);
+                            }
+                            catch (Exception ex) when (!(ex is OperationCanceledException))
+                            {
+                                progress.Report(Tuple.Create("Conversion failed: " + filename + ": " + ex.Message, 1));
+                            }
+                        }
                         else if (Directory.Exists(filename))
                             progress.Report(Tuple.Create("Skipped: " + filename + " is a folder", 1));
                         else
@@ -640,6 +652,8 @@ namespace TracesDataFileConverter
             }
             catch (Exception)
             {
+                // An unreadable definition file is skipped.
+                return null;
             }
 
             // Each line is a tab-separated row, and the first row names the columns. Rows must
@@ -712,9 +726,9 @@ namespace TracesDataFileConverter
             
             int _sciexSmoothingRepetition = sciexSmoothingRepetition;
 
+            IXRawfile5 rawFile = new MSFileReader_XRawfile();
             try
             {
-                IXRawfile5 rawFile = new MSFileReader_XRawfile();
                 rawFile.Open(filename);
 
                 // Controller type 0 with index 1 selects the first MS controller; the spectra and
@@ -731,12 +745,15 @@ namespace TracesDataFileConverter
 
                 // Files without spectra produce no data file and are reported as skipped.
                 if (!(numberOfSpectra > 0))
+                {
+                    rawFile.Close();
                     return null;
+                }
 
 
                 string InstMethod = null;
                 rawFile.GetInstMethod(0, ref InstMethod);
-                List<Traces.Thermo.ThermoSRMEvent> SRMEvents = null;
+                List<Traces.Thermo.ThermoSRMEvent> SRMEvents = new List<Traces.Thermo.ThermoSRMEvent>();
                 if (InstMethod != null)
                 {
                     SRMEvents = Traces.Thermo.ThermoInstMethodStringAnalyzer.ExtractEventsFromString(InstMethod);
@@ -744,7 +761,7 @@ namespace TracesDataFileConverter
 
                 // Duplicate SRM events from the instrument method are collapsed by polarity, Q1,
                 // Q3 and collision energy. A collision energy is attached only when exactly one
-                // event matches a transition.
+                // event matches a transition; without a method there are no events.
                 var groupedSRMEvents = SRMEvents.GroupBy(item => new { p = item.Polarity, q1 = item.Q1, q3 = item.Q3, ce = item.CE });
                 var groupedSRMEventsDistinct = groupedSRMEvents.Select(item => item.First()).ToList();
 
@@ -789,28 +806,24 @@ namespace TracesDataFileConverter
                         var filterFront = filter.Substring(0, fillerBracketPos1 + 1);
 
                         double q1mz = -1.0;
-                        double.TryParse(transitionParts.First(), out q1mz);
+                        double.TryParse(transitionParts.First(), CultureInfo.InvariantCulture, out q1mz);
 
                         decimal q3from = -1M;
                         decimal q3to = -1M;
                         for (int i = 1; i < transitionParts.Count(); i++)
                         {
 
-                            // One filter string and one mass range are added for every product
-                            // range, to request that chromatogram separately. A transition is
-                            // added only when the range parses, so the lists can differ in length
-                            // and indexes can fall out of step.
-                            filterStrings2.Add(filterFront + transitionParts[i] + "]");
-                            Q3massRanges.Add(transitionParts[i]);
-
+                            // One filter string and one mass range are added with each transition,
+                            // to request that chromatogram separately. A range that does not parse
+                            // adds none of the three, so the lists keep the same indexes.
                             var ragneString = transitionParts[i];
                             var rangeStrings = ragneString.Split(new char[] { '-' });
 
                             if (rangeStrings.Length == 2)
                             {
-                                if (decimal.TryParse(rangeStrings[0], out q3from))
+                                if (decimal.TryParse(rangeStrings[0], CultureInfo.InvariantCulture, out q3from))
                                 {
-                                    if (decimal.TryParse(rangeStrings[1], out q3to))
+                                    if (decimal.TryParse(rangeStrings[1], CultureInfo.InvariantCulture, out q3to))
                                     {
                                         // The product m/z is the centre of its range. For example,
                                         // 150.0-151.0 gives 150.5. The decimal arithmetic avoids
@@ -830,6 +843,8 @@ namespace TracesDataFileConverter
                                             tr = new Transition(q1mz, q3mz, polarity);
                                         }
                                         transitions.Add(tr);
+                                        filterStrings2.Add(filterFront + transitionParts[i] + "]");
+                                        Q3massRanges.Add(transitionParts[i]);
                                     }
                                     else
                                     {
@@ -865,8 +880,7 @@ namespace TracesDataFileConverter
 
                     rawFile = getChroData(0);
                     // An empty chromatogram leaves null entries so the index keeps matching
-                    // filterStrings2. Reading such a trace below then throws on its null time
-                    // array.
+                    // filterStrings2. Such a trace is left out below.
                     if (arraysize == 0)
                     {
                         timesList.Add(null);
@@ -896,6 +910,9 @@ namespace TracesDataFileConverter
                 var traces = new List<SingleTrace>();
                 for (int i = 0; i < transitions.Count(); i++)
                 {
+                    if (timesList[i] == null)
+                        continue;
+
                     var tracedata = new TraceData(timesList[i].Length);
                     tracedata.Time = timesList[i];
                     tracedata.Intensity = intensitiesList[i];
@@ -921,7 +938,7 @@ namespace TracesDataFileConverter
             }
             catch (Exception)
             {
-
+                rawFile.Close();
                 throw;
             }
         }
@@ -943,11 +960,17 @@ namespace TracesDataFileConverter
                 dataList.Add(data);
 
             if (dataList.Count == 0)
+            {
+                ioModuleObj.IO.Close();
                 return null;
+            }
 
             result = dataList[0].MS.Parameters.GetEventInfo(out var eventInfoList);
             if (result != IoModuleResult.NO_ERROR)
+            {
+                ioModuleObj.IO.Close();
                 return null;
+            }
 
             var mrmTransitions = new List<MzTransition>();
             var simTargets = new List<Tuple<MzTransition, Polarities>>();
@@ -1060,8 +1083,8 @@ namespace TracesDataFileConverter
                 // collision energy.
                 var transition = new Transition((double)simTarget.Item1.StartMass / 10000.0, (double)simTarget.Item1.StartMass / 10000.0, 0, pol);
                 // Two SIM events with the same mass, collision energy and polarity build equal
-                // keys, and Add would then throw.
-                simDictionary.Add(transition, Tuple.Create(new List<double>(), new List<double>()));
+                // keys and share one trace.
+                simDictionary[transition] = Tuple.Create(new List<double>(), new List<double>());
             }
 
             if (simDictionary.Count > 0)
@@ -1125,8 +1148,6 @@ namespace TracesDataFileConverter
             else
                 dataFile.SampleName = infoObj2.SampleName;
 
-            // The module is closed only on the success path. The early returns above leave it
-            // open.
             ioModuleObj.IO.Close();
 
             if (dataFile.Traces.Count() == 0)
@@ -1211,7 +1232,7 @@ namespace TracesDataFileConverter
                             // Substring(2, Length - 3) strips the leading "PT" and the trailing
                             // "S", leaving "12.34" seconds. Any other form, such as minutes, makes
                             // double.Parse throw.
-                            var retentionTime = double.Parse(retentionTimeString.Substring(2, retentionTimeString.Length - 3));
+                            var retentionTime = double.Parse(retentionTimeString.Substring(2, retentionTimeString.Length - 3), CultureInfo.InvariantCulture);
                             var basePeakMz = reader.GetAttribute("basePeakMz");
                             var collisionEnergy = reader.GetAttribute("collisionEnergy");
 
@@ -1219,7 +1240,7 @@ namespace TracesDataFileConverter
                             reader.ReadToDescendant("precursorMz");
                             await reader.ReadAsync();
                             var precursorMzString = await reader.GetValueAsync();
-                            double.TryParse(precursorMzString, out var precursorMz);
+                            double.TryParse(precursorMzString, CultureInfo.InvariantCulture, out var precursorMz);
                             // The precursor m/z is rounded through decimal to two places, so
                             // repeated scans of the same transition produce equal keys for the
                             // dictionary below.
@@ -1237,7 +1258,7 @@ namespace TracesDataFileConverter
                             var peakBytes = Convert.FromBase64String(peaksString).Reverse().ToArray();
                             var intensity = BitConverter.ToSingle(peakBytes, 0);
 
-                            var transition = new Transition(precursorMz, double.Parse(basePeakMz), double.Parse(collisionEnergy), polarity);
+                            var transition = new Transition(precursorMz, double.Parse(basePeakMz, CultureInfo.InvariantCulture), double.Parse(collisionEnergy, CultureInfo.InvariantCulture), polarity);
                             // Scans are grouped by full transition: precursor, base-peak m/z,
                             // collision energy and polarity. A change in any of these starts a
                             // separate trace.
@@ -1426,11 +1447,11 @@ namespace TracesDataFileConverter
                                         break;
                                 }
 
-                                double.TryParse(precursorMz, out Q1);
-                                double.TryParse(productMz, out Q3);
+                                double.TryParse(precursorMz, CultureInfo.InvariantCulture, out Q1);
+                                double.TryParse(productMz, CultureInfo.InvariantCulture, out Q3);
                                 // The values are rounded to match the mzXML path, so equal
                                 // transitions compare equal as dictionary keys.
-                                double.TryParse(collisionEnergy ?? "0", out CE);
+                                double.TryParse(collisionEnergy ?? "0", CultureInfo.InvariantCulture, out CE);
 
                                 Q1 = Math.Round(Q1, 2);
                                 Q3 = Math.Round(Q3, 2);
