@@ -33,7 +33,7 @@ namespace TracesDataFileConverter
     {
         private CancellationTokenSource cancellationTokenSource = null;
 
-        private const string expectedXmlSchema = "mzXML_3.1";
+        private const string expected_mzXMLSchema = "mzXML_3.1";
         private const string expected_mzMLSchema = "http://psi.hupo.org/ms/mzml";
 
 
@@ -80,7 +80,7 @@ namespace TracesDataFileConverter
             set => SetValue(dropBoxTextProperty, value);
         }
 
-        private static string defalutMessage = "Drop datafiles to convert";
+        private static string defaultMessage = "Drop datafiles to convert";
 
         /// <summary>
         /// Keeps the log view scrolled to the latest line after every append.
@@ -165,7 +165,7 @@ namespace TracesDataFileConverter
 
         public static readonly DependencyProperty dropBoxTextProperty =
             DependencyProperty.Register("dropBoxText", typeof(string), typeof(MainWindow),
-                new PropertyMetadata(defalutMessage));
+                new PropertyMetadata(defaultMessage));
 
         public static readonly DependencyProperty logTextProperty = 
             DependencyProperty.Register("logText", typeof(string), typeof(MainWindow),
@@ -230,7 +230,7 @@ namespace TracesDataFileConverter
                     break;
                 case "Finished":
                     logText += DateTime.Now.ToLongTimeString() + ": Finished.\n";
-                    dropBoxText = defalutMessage;
+                    dropBoxText = defaultMessage;
                     statusText = "Ready";
                     progressBarVisibility = Visibility.Collapsed;
 
@@ -771,7 +771,7 @@ namespace TracesDataFileConverter
 
                 string[] filterStrings = (string[])filters;
 
-                List<string> filterStrings2 = new List<string>();
+                List<string> transitionFilterStrings = new List<string>();
                 List<Transition> transitions = new List<Transition>();
                 List<double[]> timesList = new List<double[]>();
                 List<double[]> intensitiesList = new List<double[]>();
@@ -801,9 +801,9 @@ namespace TracesDataFileConverter
                         var transition = filter.Substring(pos);
                         var transitionParts = transition.Split(new char[] { ' ', '[', ']', ',' }, StringSplitOptions.RemoveEmptyEntries);
 
-                        int fillerBracketPos1 = filter.IndexOf('[');
+                        int filterBracketPos = filter.IndexOf('[');
 
-                        var filterFront = filter.Substring(0, fillerBracketPos1 + 1);
+                        var filterFront = filter.Substring(0, filterBracketPos + 1);
 
                         double q1mz = -1.0;
                         double.TryParse(transitionParts.First(), CultureInfo.InvariantCulture, out q1mz);
@@ -816,8 +816,8 @@ namespace TracesDataFileConverter
                             // One filter string and one mass range are added with each transition,
                             // to request that chromatogram separately. A range that does not parse
                             // adds none of the three, so the lists keep the same indexes.
-                            var ragneString = transitionParts[i];
-                            var rangeStrings = ragneString.Split(new char[] { '-' });
+                            var rangeString = transitionParts[i];
+                            var rangeStrings = rangeString.Split(new char[] { '-' });
 
                             if (rangeStrings.Length == 2)
                             {
@@ -843,7 +843,7 @@ namespace TracesDataFileConverter
                                             tr = new Transition(q1mz, q3mz, polarity);
                                         }
                                         transitions.Add(tr);
-                                        filterStrings2.Add(filterFront + transitionParts[i] + "]");
+                                        transitionFilterStrings.Add(filterFront + transitionParts[i] + "]");
                                         Q3massRanges.Add(transitionParts[i]);
                                     }
                                     else
@@ -863,7 +863,7 @@ namespace TracesDataFileConverter
                 }
 
 
-                for (int i = 0; i < filterStrings2.Count(); i++)
+                for (int i = 0; i < transitionFilterStrings.Count(); i++)
                 {
                     double st = 0.0;
                     double et = 0.0;
@@ -874,13 +874,13 @@ namespace TracesDataFileConverter
 
                     IXRawfile5 getChroData(double tolerance)
                     {
-                        rawFile.GetChroData(0, 0, 0, filterStrings2[i], Q3massRanges[i], null, tolerance, ref st, ref et, 0, 0, ref chrodata, ref peakflags, ref arraysize);
+                        rawFile.GetChroData(0, 0, 0, transitionFilterStrings[i], Q3massRanges[i], null, tolerance, ref st, ref et, 0, 0, ref chrodata, ref peakflags, ref arraysize);
                         return rawFile;
                     }
 
                     rawFile = getChroData(0);
                     // An empty chromatogram leaves null entries so the index keeps matching
-                    // filterStrings2. Such a trace is left out below.
+                    // transitionFilterStrings. Such a trace is left out below.
                     if (arraysize == 0)
                     {
                         timesList.Add(null);
@@ -1139,14 +1139,14 @@ namespace TracesDataFileConverter
 
             dataFile.SetTraces(traces);
 
-            var infoObj = dataList[0].SampleInfoFile;
-            var infoObj2 = dataList[0].SampleInfo;
+            var sampleInfoFile = dataList[0].SampleInfoFile;
+            var sampleInfo = dataList[0].SampleInfo;
 
-            dataFile.FileName = Path.GetFileName(infoObj.DataFile);
-            if (string.IsNullOrEmpty(infoObj2.SampleName))
+            dataFile.FileName = Path.GetFileName(sampleInfoFile.DataFile);
+            if (string.IsNullOrEmpty(sampleInfo.SampleName))
                 dataFile.SampleName = Path.GetFileNameWithoutExtension(dataFile.FileName);
             else
-                dataFile.SampleName = infoObj2.SampleName;
+                dataFile.SampleName = sampleInfo.SampleName;
 
             ioModuleObj.IO.Close();
 
@@ -1199,7 +1199,7 @@ namespace TracesDataFileConverter
                             // Only the schema namespace is checked. Files whose mzXML root lacks
                             // the expected schema string are rejected as a whole, and the caller
                             // then reports them as skipped.
-                            return (reader.GetAttribute("xmlns").Contains(expectedXmlSchema));
+                            return (reader.GetAttribute("xmlns").Contains(expected_mzXMLSchema));
                         }
                         else
                             return false;
@@ -1423,7 +1423,7 @@ namespace TracesDataFileConverter
                                     .Where(x => x.Attribute("accession").Value == "MS:1000595").FirstOrDefault()
                                     .Attribute("unitName").Value;
 
-                                var intesities = document.Element("{http://psi.hupo.org/ms/mzml}binaryDataArrayList")
+                                var intensities = document.Element("{http://psi.hupo.org/ms/mzml}binaryDataArrayList")
                                     .Elements("{http://psi.hupo.org/ms/mzml}binaryDataArray")
                                     .Where(x => x.Elements("{http://psi.hupo.org/ms/mzml}cvParam").Where(y => y.Attribute("accession").Value == "MS:1000515").Count() == 1)
                                     .FirstOrDefault()
@@ -1469,7 +1469,7 @@ namespace TracesDataFileConverter
 
                                 var bufferTimes = new byte[8];
                                 using (var dst = new DeflateStream(new MemoryStream(Convert.FromBase64String(timeValues)), CompressionMode.Decompress))
-                                using (var dsi = new DeflateStream(new MemoryStream(Convert.FromBase64String(intesities)), CompressionMode.Decompress))
+                                using (var dsi = new DeflateStream(new MemoryStream(Convert.FromBase64String(intensities)), CompressionMode.Decompress))
                                 {
                                     // The zlib stream starts with a two-byte header that
                                     // DeflateStream cannot read, so the underlying stream is moved
@@ -1547,7 +1547,7 @@ namespace TracesDataFileConverter
             return dataFile;
         }
 
-        private void ShouwAboutBox_Click(object sender, RoutedEventArgs e)
+        private void ShowAboutBox_Click(object sender, RoutedEventArgs e)
         {
             var aboutWindow = new AboutWindow();
             aboutWindow.Owner = this;
