@@ -140,7 +140,7 @@ namespace TracesDataFileConverter
         /// </summary>
         public static readonly DependencyProperty VersionStringProperty =
             DependencyProperty.Register("VersionStringProperty", typeof(string), typeof(MainWindow),
-                new PropertyMetadata("TRACES Data File Converter " + $" {Assembly.GetExecutingAssembly().GetName().Version.Major.ToString()}.{Assembly.GetExecutingAssembly().GetName().Version.Minor.ToString()} (Build {Assembly.GetExecutingAssembly().GetName().Version.Build.ToString()}.{Assembly.GetExecutingAssembly().GetName().Version.Revision.ToString()})"));
+                new PropertyMetadata("TRACES Data File Converter " + $" {Assembly.GetExecutingAssembly().GetName().Version.Major}.{Assembly.GetExecutingAssembly().GetName().Version.Minor} (Build {Assembly.GetExecutingAssembly().GetName().Version.Build}.{Assembly.GetExecutingAssembly().GetName().Version.Revision})"));
 
 
         public static readonly DependencyProperty sciexCycleTimeLowerLimitProperty =
@@ -161,7 +161,7 @@ namespace TracesDataFileConverter
 
         public static readonly DependencyProperty windowResizeButtonTextProperty =
             DependencyProperty.Register("windowResizeButtonText", typeof(string), typeof(MainWindow),
-                new PropertyMetadata((char.ConvertFromUtf32(Convert.ToInt32("E20C", 16)).ToString())));
+                new PropertyMetadata(char.ConvertFromUtf32(Convert.ToInt32("E20C", 16))));
 
         public static readonly DependencyProperty dropBoxTextProperty =
             DependencyProperty.Register("dropBoxText", typeof(string), typeof(MainWindow),
@@ -284,11 +284,11 @@ namespace TracesDataFileConverter
         {
             if (this.WindowState == WindowState.Maximized)
             {
-                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E1D8", 16)).ToString();
+                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E1D8", 16));
             }
             else
             {
-                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E20C", 16)).ToString();
+                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E20C", 16));
             }
         }
 
@@ -314,12 +314,12 @@ namespace TracesDataFileConverter
             if (this.WindowState == WindowState.Maximized)
             {
                 this.WindowState = WindowState.Normal;
-                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E20C", 16)).ToString();
+                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E20C", 16));
             }
             else
             {
                 this.WindowState = WindowState.Maximized;
-                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E1D8", 16)).ToString();
+                windowResizeButtonText = char.ConvertFromUtf32(Convert.ToInt32("E1D8", 16));
 
             }
         }
@@ -378,7 +378,7 @@ namespace TracesDataFileConverter
         private void ConverterGrid_DragEnter(object sender, DragEventArgs e)
         {
             // Only file drops are accepted, and only while no conversion is running.
-            if (e.Data.GetDataPresent(DataFormats.FileDrop) && IsDataFileDropAcceptable == true)
+            if (e.Data.GetDataPresent(DataFormats.FileDrop) && IsDataFileDropAcceptable)
             {
                 e.Effects = DragDropEffects.Copy;
                 e.Handled = true;
@@ -416,7 +416,7 @@ namespace TracesDataFileConverter
                             // The settings are copied into locals on the UI thread because
                             // dependency properties may be read only there. The worker uses these
                             // copies.
-                            var result = await Task<Boolean>.Run(() => DoConversion(fullPathNames, progress, cToken, _sciexCycleTimeLowerLimit, _sciexSmoothingWidth, _sciexSmoothingRepetition), cToken);
+                            await Task.Run(() => DoConversion(fullPathNames, progress, cToken, _sciexCycleTimeLowerLimit, _sciexSmoothingWidth, _sciexSmoothingRepetition), cToken);
                         }
                         catch (TaskCanceledException)
                         {
@@ -499,7 +499,7 @@ namespace TracesDataFileConverter
             }
 
             // The groups run side by side; all are awaited once they have started.
-            var results = await Task.WhenAll(tasks);
+            await Task.WhenAll(tasks);
 
             return true;
         }
@@ -517,8 +517,8 @@ namespace TracesDataFileConverter
 
                 // The output goes beside the source file with its extension replaced by .trc.
                 var saveFileName = filename.Substring(0, filename.Length - (Path.GetExtension(filename).Length))   + ".trc";
-                var memStr = (MemoryStream) await Task.Run(async () =>
-                    await Traces.DataFileHandler.SerializeDataAsync(dataFile, cToken), cToken);
+                var memStr = await Task.Run(async () =>
+                    await DataFileHandler.SerializeDataAsync(dataFile, cToken), cToken);
 
                 // Nothing is written when serialisation gives no bytes, and no progress is
                 // reported in that case.
@@ -526,16 +526,9 @@ namespace TracesDataFileConverter
                 {
                     using (FileStream fs = new FileStream(saveFileName, FileMode.Create))
                     {
-                        try
-                        {
-                            memStr.Seek(0, SeekOrigin.Begin);
-                            memStr.CopyTo(fs);
-                            progress.Report(Tuple.Create("File saved as: " + saveFileName, 1));
-                        }
-                        catch (Exception)
-                        {
-                            throw;
-                        }
+                        memStr.Seek(0, SeekOrigin.Begin);
+                        memStr.CopyTo(fs);
+                        progress.Report(Tuple.Create("File saved as: " + saveFileName, 1));
                     }
                 }
             }
@@ -567,7 +560,7 @@ namespace TracesDataFileConverter
             {
                 // A .txt file is first checked as the MU format; any other .txt is treated as
                 // Shimadzu text.
-                if (await MUTextDataHandler.IsValidFileFormat(filename) == true)
+                if (await MUTextDataHandler.IsValidFileFormat(filename))
                     type = SourceType.GCMS_MU_convert;
                 else
                     type = SourceType.ShimadzuText;
@@ -662,9 +655,7 @@ namespace TracesDataFileConverter
             var inputs = input.Split(new char[] { '\r', '\n'}, StringSplitOptions.RemoveEmptyEntries).Select(item => item.Split(new char[] { '\t' }).ToList()).ToList();
 
             var headers = inputs[0];
-            var keyValuePairs = new List<Dictionary<string, string>>();
-
-            keyValuePairs = inputs.Select(i => i.Select((item, index) => new KeyValuePair<string, string>(headers[index], item)).ToDictionary(x => x.Key, x => x.Value)).ToList();
+            var keyValuePairs = inputs.Select(i => i.Select((item, index) => new KeyValuePair<string, string>(headers[index], item)).ToDictionary(x => x.Key, x => x.Value)).ToList();
             // The header row is also turned into a dictionary by the projection above, so it is
             // removed afterwards.
             keyValuePairs.RemoveAt(0);
@@ -681,7 +672,7 @@ namespace TracesDataFileConverter
             var traces = new List<SingleTrace>();
 
             // The fixed seed makes the generated intensities the same on every run.
-            var rnd = new System.Random(1);
+            var rnd = new Random(1);
             foreach (var dic in keyValuePairs)
             {
                 double.TryParse(dic["Q1"], out var _q1);
@@ -720,12 +711,8 @@ namespace TracesDataFileConverter
         }
 
 
-        private async Task<DataFile> CreateDataFileFromThermoRaw(string filename, CancellationToken cToken, double sciexSmoothingWidth, int sciexSmoothingRepetition, MrmSchedule mrmSchedule = null)
+        private async Task<DataFile> CreateDataFileFromThermoRaw(string filename, CancellationToken cToken, double _sciexSmoothingWidth, int _sciexSmoothingRepetition, MrmSchedule mrmSchedule = null)
         {
-            double _sciexSmoothingWidth = sciexSmoothingWidth;
-            
-            int _sciexSmoothingRepetition = sciexSmoothingRepetition;
-
             IXRawfile5 rawFile = new MSFileReader_XRawfile();
             try
             {
@@ -753,10 +740,10 @@ namespace TracesDataFileConverter
 
                 string InstMethod = null;
                 rawFile.GetInstMethod(0, ref InstMethod);
-                List<Traces.Thermo.ThermoSRMEvent> SRMEvents = new List<Traces.Thermo.ThermoSRMEvent>();
+                List<ThermoSRMEvent> SRMEvents = new List<ThermoSRMEvent>();
                 if (InstMethod != null)
                 {
-                    SRMEvents = Traces.Thermo.ThermoInstMethodStringAnalyzer.ExtractEventsFromString(InstMethod);
+                    SRMEvents = ThermoInstMethodStringAnalyzer.ExtractEventsFromString(InstMethod);
                 }
 
                 // Duplicate SRM events from the instrument method are collapsed by polarity, Q1,
@@ -929,7 +916,7 @@ namespace TracesDataFileConverter
 
                 var dataFile = new DataFile();
                 dataFile.SetTraces(traces);
-                dataFile.FileName = System.IO.Path.GetFileNameWithoutExtension(filename);
+                dataFile.FileName = Path.GetFileNameWithoutExtension(filename);
                 dataFile.SampleName = sampleName;
 
                 if (dataFile.Traces.Count == 0)
@@ -1081,7 +1068,7 @@ namespace TracesDataFileConverter
                 }
                 // A SIM target has a single mass, so it is stored as both Q1 and Q3 with zero
                 // collision energy.
-                var transition = new Transition((double)simTarget.Item1.StartMass / 10000.0, (double)simTarget.Item1.StartMass / 10000.0, 0, pol);
+                var transition = new Transition(simTarget.Item1.StartMass / 10000.0, simTarget.Item1.StartMass / 10000.0, 0, pol);
                 // Two SIM events with the same mass, collision energy and polarity build equal
                 // keys and share one trace.
                 simDictionary[transition] = Tuple.Create(new List<double>(), new List<double>());
@@ -1177,11 +1164,8 @@ namespace TracesDataFileConverter
         }
 
 
-        private async Task<DataFile> CreateDataFileFromMzWiff(string filename, CancellationToken cToken, double sciexCycleTimeLowerLimit, double sciexSmoothingWidth, int sciexSmoothingRepetition, MrmSchedule mrmSchedule = null)
+        private async Task<DataFile> CreateDataFileFromMzWiff(string filename, CancellationToken cToken, double _sciexCycleTimeLowerLimit, double _sciexSmoothingWidth, int _sciexSmoothingRepetition, MrmSchedule mrmSchedule = null)
         {
-            double _sciexCycleTimeLowerLimit = sciexCycleTimeLowerLimit;
-            double _sciexSmoothingWidth = sciexSmoothingWidth;
-            int _sciexSmoothingRepetition = sciexSmoothingRepetition;
             var dataFile = new DataFile();
             var traces = new List<SingleTrace>();
 
