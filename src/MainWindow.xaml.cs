@@ -551,8 +551,6 @@ namespace TracesDataFileConverter
 
         private async Task<DataFile> CreateDataFile(string filename, CancellationToken cToken, double _sciexCycleTimeLowerLimit, double _sciexSmoothingWidth, int _sciexSmoothingRepetition, MrmSchedule mrmSchedule = null)
         {
-            // determind filetype here
-
             SourceType type = SourceType.Unknown;
             var ext = Path.GetExtension(filename).ToUpper();
 
@@ -1044,7 +1042,6 @@ namespace TracesDataFileConverter
                 massChromObj = null;
             }
 
-            // Do something with SIMs
             var simDictionary = new Dictionary<Transition, Tuple<List<double>, List<double>>>();
 
             foreach (var simTarget in simTargets)
