@@ -730,10 +730,7 @@ namespace TracesDataFileConverter
 
                 // Files without spectra produce no data file and are reported as skipped.
                 if (!(numberOfSpectra > 0))
-                {
-                    rawFile.Close();
                     return null;
-                }
 
 
                 string InstMethod = null;
@@ -891,7 +888,6 @@ namespace TracesDataFileConverter
                     peakflags = null;
                 }
 
-                rawFile.Close();
                 var traces = new List<SingleTrace>();
                 for (int i = 0; i < transitions.Count(); i++)
                 {
@@ -921,10 +917,9 @@ namespace TracesDataFileConverter
                     return null;
                 return dataFile;
             }
-            catch (Exception)
+            finally
             {
                 rawFile.Close();
-                throw;
             }
         }
 
